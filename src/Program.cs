@@ -298,14 +298,14 @@ namespace HSW0257_CS
             {
                 Console.WriteLine("Err");
             }
-            // Reads a four-byte address, which is correct for S3 and S7 but not the two-byte
-            // address of S0.
-            sProgRecord.u32Addr = Convert.ToUInt32(line.Substring(4, 8), 16);
-            // Removes the count byte, the 4 address bytes and the checksum byte, leaving only the
+            // The address is two bytes for S0 and four for S3 and S7.
+            int nAddrSize = (sProgRecord.eRecordType == RecordType.HEADER_RECORD) ? 2 : 4;
+            sProgRecord.u32Addr = Convert.ToUInt32(line.Substring(4, nAddrSize * 2), 16);
+            // Removes the count byte, the address bytes and the checksum byte, leaving only the
             // data bytes.
-            sProgRecord.u8Length = (uint)(nArrSize - 1 - 4 - 1);
+            sProgRecord.u8Length = (uint)(nArrSize - 1 - nAddrSize - 1);
             sProgRecord.au8Data = new byte[sProgRecord.u8Length];
-            Array.Copy(arr, 5, sProgRecord.au8Data, 0, sProgRecord.u8Length);
+            Array.Copy(arr, 1 + nAddrSize, sProgRecord.au8Data, 0, sProgRecord.u8Length);
         }
     }
 }

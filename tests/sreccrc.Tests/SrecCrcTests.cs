@@ -54,6 +54,14 @@ namespace HSW0257_CS.Tests
         }
 
         [Fact]
+        public void ConvertsFileWhoseHeaderHasNoName()
+        {
+            Run(Write("S0030000FC\n" + Data + Eof), "0x1000", "0x10", Out);
+
+            Assert.Equal("S0030000FC\n" + Data + CrcLine + Eof, File.ReadAllText(Out));
+        }
+
+        [Fact]
         public void RefusesBadCommandLine()
         {
             Assert.Contains("INVALID Inputs\n\nUsage:", Run());
