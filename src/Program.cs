@@ -237,7 +237,7 @@ namespace HSW0257_CS
                     if (sProgRecord.u32Addr >= startAddress && sProgRecord.u32Addr < (startAddress + size))
                     {
                         offset = sProgRecord.u32Addr - startAddress;
-                        sProgRecord.au8Data.CopyTo(bufferData, offset);
+                        Array.Copy(sProgRecord.au8Data, 0, bufferData, offset, Math.Min(sProgRecord.u8Length, size - offset));
                     }
                     else
                     {

@@ -53,12 +53,14 @@ namespace HSW0257_CS.Tests
             Assert.Equal(Header + Data + CrcLine + Eof, File.ReadAllText(Out));
         }
 
-        [Fact]
-        public void ConvertsFileWhoseHeaderHasNoName()
+        [Theory]
+        [InlineData("S0030000FC\n", Data, "")] // header with no name
+        [InlineData(Header, "S3090000100078563412D2\nS3110000100800000000AABBCCDD112233441E\n", "")] // record running past the range: only its part inside is used
+        public void ConvertsUnusualFiles(string header, string data, string tail)
         {
-            Run(Write("S0030000FC\n" + Data + Eof), "0x1000", "0x10", Out);
+            Run(Write(header + data + Eof + tail), "0x1000", "0x10", Out);
 
-            Assert.Equal("S0030000FC\n" + Data + CrcLine + Eof, File.ReadAllText(Out));
+            Assert.Equal(header + data + CrcLine + Eof + tail, File.ReadAllText(Out));
         }
 
         [Fact]
