@@ -256,8 +256,12 @@ namespace HSW0257_CS
         private static void PROG_Process_SREC(string line)
         {
             sProgRecord.eRecordType = RecordType.BAD_LINE;
-            // Only S0, S3 and S7 are recognised; any other line keeps BAD_LINE and is not decoded.
-            // An empty line throws here.
+            // Only S0, S3 and S7 are recognised; any other line, an empty one too, keeps BAD_LINE
+            // and is not decoded.
+            if (line.Length < 2)
+            {
+                return;
+            }
             if (line[1] == '3')
             {
                 sProgRecord.eRecordType = RecordType.DATA_RECORD;

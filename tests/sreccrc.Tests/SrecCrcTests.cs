@@ -56,6 +56,7 @@ namespace HSW0257_CS.Tests
         [Theory]
         [InlineData("S0030000FC\n", Data, "")] // header with no name
         [InlineData(Header, "S3090000100078563412D2\nS3110000100800000000AABBCCDD112233441E\n", "")] // record running past the range: only its part inside is used
+        [InlineData(Header, Data, "\n")] // blank line after the S7 record
         public void ConvertsUnusualFiles(string header, string data, string tail)
         {
             Run(Write(header + data + Eof + tail), "0x1000", "0x10", Out);
