@@ -85,7 +85,7 @@ namespace HSW0257_CS
                 for (index = 0; index < size; index++)
                 {
                     // Addresses that no record covers count as 0xFF, erased flash, in the CRC.
-                    bufferData[index] = (byte) 0xFF;
+                    bufferData[index] = 0xFF;
                 }
                 //Copy File into Buffer
                 LoadDataIntoBuffer();
@@ -206,7 +206,7 @@ namespace HSW0257_CS
                         // Each bit j takes bit j-1 of the old register, XORed with the feedback
                         // bit wherever the polynomial has bit j set.
                         crcGen[j] = (crcGen[0] & ((u32Polynomial >> j) % 2)) ^
-                            (byte)((u32Temp >> (j - 1)) % 2);
+                            ((u32Temp >> (j - 1)) % 2);
                     }
                 }
                 // If the loop never runs this is never reached, and the 0xFFFFFFFF seed is
