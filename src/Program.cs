@@ -167,7 +167,7 @@ namespace HSW0257_CS
 
         private static UInt32 CRC32Calculate(byte[] buf, uint u32Size)
         {
-            uint u32NumBytes, u32Value = 0xFFFFFFFF;
+            uint u32NumWords, u32Value = 0xFFFFFFFF;
             uint u32Data, u32Temp;
             uint u32Polynomial = 0x04C11DB7;
             uint[] crcGen = new uint[32];
@@ -175,14 +175,14 @@ namespace HSW0257_CS
             int j = 0, count = 0;
 
             //4 bytes/longword
-            u32NumBytes = (u32Size / 4) - 1;
+            u32NumWords = (u32Size / 4) - 1;
 
             for (i = 0; i < 32; i++)
             {
                 // All ones is the seed; it matches the initial u32Value.
                 crcGen[i] = 1;
             }
-            while (u32NumBytes-- > 0)
+            while (u32NumWords-- > 0)
             {
                 // Words are read little-endian from the buffer, and the count is one less than
                 // size / 4, so the last four bytes of the range are never read; that is the slot
