@@ -106,7 +106,7 @@ namespace HSW0257_CS
                 //Create SREC CRC Insert Line
                 string crcLine = "S309" + crcAddress + crcString;
                 //Append SREC Checksum
-                crcLine = Compute_CRC(crcLine);
+                crcLine = Compute_Checksum(crcLine);
                 //Copy Input File into Output and Insert CRC Prior to EOF record
                 copyAndInsertLine(crcLine);
                 //Close Files
@@ -143,7 +143,7 @@ namespace HSW0257_CS
             }
         }
 
-        private static string Compute_CRC(string line)
+        private static string Compute_Checksum(string line)
         {
             // Skips the "S3" prefix; the count byte onwards is summed.
             int len = (line.Length - 2) / 2;
